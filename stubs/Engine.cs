@@ -194,7 +194,6 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None,
         H,
         JoystickButton1,
         JoystickButton4
@@ -304,13 +303,11 @@ namespace UnityEngine
 
     public enum AudioRolloffMode
     {
-        Logarithmic,
         Linear
     }
 
     public enum AudioReverbPreset
     {
-        Off,
         Cave
     }
 
@@ -361,7 +358,6 @@ namespace UnityEngine.Networking
     {
         public enum Result
         {
-            InProgress,
             Success,
             DataProcessingError
         }

@@ -101,6 +101,7 @@ namespace MTAssets.SkinnedMeshCombiner
     public class CombinedMeshesManager : MonoBehaviour
     {
         // Filled by the combiner when the meshes are merged; the host sets it as Unity's serializer would.
+#pragma warning disable CS0169
         private SkinnedMeshRenderer[] sourceMeshes;
     }
 }

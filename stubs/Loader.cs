@@ -17,12 +17,10 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     public static class Paths
@@ -102,9 +100,9 @@ namespace BepInEx.Configuration
                 }
             }
 
-            File.AppendAllText(path, "[" + section + "]\n\n## " + description + "\n# Default value: " +
-                Convert.ToString(defaultValue, CultureInfo.InvariantCulture) + "\n" +
-                key + " = " + Convert.ToString(defaultValue, CultureInfo.InvariantCulture) + "\n\n");
+            string defaultText = Convert.ToString(defaultValue, CultureInfo.InvariantCulture);
+            File.AppendAllText(path, "[" + section + "]\n\n## " + description + "\n# Default value: " + defaultText + "\n" +
+                key + " = " + defaultText + "\n\n");
             return new ConfigEntry<T> { Value = defaultValue };
         }
     }
