@@ -164,7 +164,8 @@ namespace UnityEngine
 
         /// <summary>
         /// Runs one frame with these keys pressed: each active MonoBehaviour's Update, then each
-        /// coroutine that is not waiting for a request. Returns how many coroutines are still running.
+        /// coroutine up to its next yield. A yielded request is already done, as requests here finish
+        /// inside SendWebRequest. Returns how many coroutines are still running.
         /// </summary>
         public static int Step(params KeyCode[] keysDown)
         {
@@ -176,8 +177,6 @@ namespace UnityEngine
 
             foreach (IEnumerator routine in Coroutines.ToArray())
             {
-                AsyncOperation waiting = routine.Current as AsyncOperation;
-                if (waiting != null && !waiting.isDone) continue;
                 if (!routine.MoveNext()) Coroutines.Remove(routine);
             }
 
@@ -291,7 +290,7 @@ namespace UnityEngine
 
         public bool SetData(float[] data, int offsetSamples)
         {
-            Array.Copy(data, 0, this.data, offsetSamples * channels, Math.Min(data.Length, this.data.Length - offsetSamples * channels));
+            Array.Copy(data, 0, this.data, offsetSamples * channels, data.Length);
             return true;
         }
     }
@@ -348,7 +347,6 @@ namespace UnityEngine
 
     public class AsyncOperation
     {
-        public bool isDone { get; internal set; }
     }
 }
 
@@ -396,7 +394,7 @@ namespace UnityEngine.Networking
                 error = e.Message;
             }
 
-            return new AsyncOperation { isDone = true };
+            return new AsyncOperation();
         }
 
         public void Dispose()
