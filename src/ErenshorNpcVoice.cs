@@ -746,13 +746,13 @@ namespace ErenshorNpcVoice
             }
 
             bool keyboardHail = Input.GetKeyDown(InputManager.Greeting);
-            bool triggerAssist = GameData.PlayerControl.usingGamepad &&
+            bool gamepadHail = GameData.PlayerControl.usingGamepad &&
                 Input.GetKeyDown(KeyCode.JoystickButton1) &&
                 GameData.HighlightedItem == null &&
                 !Input.GetKey(KeyCode.JoystickButton4);
 
             // A hail is ignored while the right trigger is held past 0.1.
-            return (keyboardHail || triggerAssist) && Input.GetAxis("RTrigger") < 0.1f;
+            return (keyboardHail || gamepadHail) && Input.GetAxis("RTrigger") < 0.1f;
         }
     }
 
